@@ -54,11 +54,11 @@ public class SQLitePluginTests {
     [Fact]
     public void StartUpExportsTheProviderAndLogsAndShutDownDeletesTheLog() {
         var plugin = new Plugin();
-        string provider = Path.Combine(Path.GetDirectoryName(plugin.GetType().Assembly.Location), "System.Data.SQLite.dll");
+        string provider = Path.Combine(Path.GetDirectoryName(Plugin.ExecAssembly.Location), "System.Data.SQLite.dll");
         File.Delete(provider);
         plugin.Initialize();
         var embedded = new MemoryStream();
-        plugin.GetType().Assembly.GetManifestResourceStream(Environment.Is64BitProcess ? "System.Data.SQLite.x64.dll" : "System.Data.SQLite.x86.dll").CopyTo(embedded);
+        Plugin.ExecAssembly.GetManifestResourceStream(Environment.Is64BitProcess ? "System.Data.SQLite.x64.dll" : "System.Data.SQLite.x86.dll").CopyTo(embedded);
         Assert.Equal(embedded.ToArray(), File.ReadAllBytes(provider));
         Assert.Contains(File.ReadAllLines(Plugin.LogFile), x => x.Contains("[INFO ] [Plugin.Initialize()] SQLitePlugin, version 1.0."));
         plugin.Dispose();
