@@ -26,8 +26,8 @@ public class SQLitePluginTests {
         File.Create(Path.Combine(Folder, "fresh.db")).Dispose();
         using var plugin = new Plugin();
         Query(plugin, "fresh.db", "CREATE TABLE fruit (name TEXT, count INTEGER, price REAL)");
-        Query(plugin, "fresh.db", "INSERT INTO fruit VALUES ('apple', 3, 1.25), ('pear', NULL, 0.5)");
-        Assert.Equal("mat(\"apple\", 3, 1.25, \"pear\", \"undef\", 0.5, 2, 3)", Query(plugin, "fresh.db", "SELECT * FROM fruit"));
+        Query(plugin, "fresh.db", "INSERT INTO fruit VALUES ('apple', 3, 1.25), (NULL, NULL, 0.5)");
+        Assert.Equal("mat(\"apple\", 3, 1.25, 'NULL, 'NULL, 0.5, 2, 3)", Query(plugin, "fresh.db", "SELECT * FROM fruit"));
     }
 
     [Fact]

@@ -168,7 +168,7 @@ namespace SQLitePlugin {
                     for (int i = 0; i < cols; i++) {
                         var type = qres.GetFieldType(i);
                         try {
-                            if (type == typeof(System.DBNull)) {
+                            if (qres.IsDBNull(i)) {
                                 terminfos.AddRange(TermsConverter.ToTerms("'NULL"));
                             } else if (type == typeof(System.String)) {
                                 terminfos.AddRange(TermsConverter.ToTerms("\"" + qres[i] + "\""));
