@@ -18,7 +18,7 @@ namespace SQLitePlugin {
         private string SQLite32 = "System.Data.SQLite.x86.dll";
         private string SQLite64 = "System.Data.SQLite.x64.dll";
 
-        private List<object> Connections = new List<object>();
+        private List<SQLiteConnection> Connections = new List<SQLiteConnection>();
 
         #endregion
 
@@ -45,7 +45,7 @@ namespace SQLitePlugin {
 
         private SQLiteConnection Attach(string dbpath) {
             string connectionstring = "Data Source=" + dbpath + ";Version=3;FailIfMissing=True";
-            SQLiteConnection conn = (SQLiteConnection)this.Connections.Find(x => ((SQLiteConnection)x).ConnectionString == connectionstring);
+            SQLiteConnection conn = this.Connections.Find(x => x.ConnectionString == connectionstring);
             if (conn == null) {
                 conn = new SQLiteConnection(connectionstring);
                 conn.Open();
@@ -205,7 +205,7 @@ namespace SQLitePlugin {
             // clean up
             try {
                 for (int i = 0; i < this.Connections.Count; i++) {
-                    ((SQLiteConnection)this.Connections[i]).Close();
+                    this.Connections[i].Close();
                 }
 
                 // remove log file
