@@ -96,10 +96,7 @@ namespace SQLitePlugin {
 
             // retrieve version (build = days, revision = seconds)
             Version v = ExecAssembly.GetName().Version;
-            DateTime released;
-            DateTime d = new DateTime(2000, 1, 1);
-            d = d.AddDays(v.Build);
-            released = d.AddSeconds(2 * v.Revision);
+            DateTime released = new DateTime(2000, 1, 1).AddDays(v.Build).AddSeconds(2 * v.Revision);
 
             // log info
             foreach (var item in new[] {
