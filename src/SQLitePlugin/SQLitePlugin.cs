@@ -143,7 +143,7 @@ namespace SQLitePlugin {
             if (value.Text == "SQLiteQuery" && value.ArgsCount == 2) {
                 Entry pathentry = Computation.Preprocessing(value.Items[0], context);
                 Entry queryentry = Computation.Preprocessing(value.Items[1], context);
-                List<Term> terminfos = new List<Term>();
+                List<Term> terms = new List<Term>();
 
                 // remove quotes and expand variables
                 string dbpath = pathentry.ToString().Trim(new char[] { '"' });
@@ -166,28 +166,28 @@ namespace SQLitePlugin {
                         var type = qres.GetFieldType(i);
                         try {
                             if (qres.IsDBNull(i)) {
-                                terminfos.AddRange(TermsConverter.ToTerms("'NULL"));
+                                terms.AddRange(TermsConverter.ToTerms("'NULL"));
                             } else if (type == typeof(System.String)) {
-                                terminfos.AddRange(TermsConverter.ToTerms("\"" + qres[i] + "\""));
+                                terms.AddRange(TermsConverter.ToTerms("\"" + qres[i] + "\""));
                             } else {
                                 double v = Convert.ToDouble(qres[i]);
                                 TNumber num = new TNumber(v);
-                                terminfos.AddRange(num.obj.ToTerms());
+                                terms.AddRange(num.obj.ToTerms());
                             }
                         } catch {
-                            terminfos.AddRange(TermsConverter.ToTerms("\"undef\""));
+                            terms.AddRange(TermsConverter.ToTerms("\"undef\""));
                         }
                     }
                     rows++;
                 }
-                terminfos.AddRange(TermsConverter.ToTerms(rows.ToString()));
-                terminfos.AddRange(TermsConverter.ToTerms(cols.ToString()));
+                terms.AddRange(TermsConverter.ToTerms(rows.ToString()));
+                terms.AddRange(TermsConverter.ToTerms(cols.ToString()));
                 if (cols == 0 && rows == 0) {
-                    terminfos.Add(new Term(Functions.Matrix, TermType.Function, 2));
+                    terms.Add(new Term(Functions.Matrix, TermType.Function, 2));
                 } else {
-                    terminfos.Add(new Term(Functions.Mat, TermType.Function, 2 + cols * rows));
+                    terms.Add(new Term(Functions.Mat, TermType.Function, 2 + cols * rows));
                 }
-                result = Entry.Create(terminfos.ToArray());
+                result = Entry.Create(terms.ToArray());
                 return true;
             }
             return false;
