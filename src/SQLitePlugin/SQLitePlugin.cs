@@ -18,7 +18,7 @@ namespace SQLitePlugin {
         private string SQLite32 = "System.Data.SQLite.x86.dll";
         private string SQLite64 = "System.Data.SQLite.x64.dll";
 
-        private List<SQLiteConnection> Connections = new List<SQLiteConnection>();
+        private List<object> Connections = new List<object>();
 
         #endregion
 
@@ -45,7 +45,7 @@ namespace SQLitePlugin {
 
         private SQLiteConnection Attach(string dbpath) {
             string connectionstring = "Data Source=" + dbpath + ";Version=3;FailIfMissing=True";
-            SQLiteConnection conn = this.Connections.Find(x => x.ConnectionString == connectionstring);
+            SQLiteConnection conn = (SQLiteConnection)this.Connections.Find(x => ((SQLiteConnection)x).ConnectionString == connectionstring);
             if (conn == null) {
                 conn = new SQLiteConnection(connectionstring);
                 conn.Open();
@@ -202,7 +202,7 @@ namespace SQLitePlugin {
             // clean up
             try {
                 for (int i = 0; i < this.Connections.Count; i++) {
-                    this.Connections[i].Close();
+                    ((SQLiteConnection)this.Connections[i]).Close();
                 }
 
                 // remove log file
